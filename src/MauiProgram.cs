@@ -4,7 +4,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.LifecycleEvents;
 using MudBlazor.Services;
+#if WINDOWS
 using WinRT.Interop;
+#endif
 
 namespace ZalmeVan.MauiConfigurator;
 
@@ -24,12 +26,9 @@ public static class MauiProgram
                 fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
             });
 
-        builder.Services.AddMauiBlazorWebView();
-        builder.Services.AddMudServices();
-        builder.Services.AddSingleton<AppUpdateService>();
-        builder.Services.AddSingleton<WindowService>();
-        builder.Services.AddSingleton<Services.PanelLayoutState>();
+        RegisterServices(builder.Services);
 
+#if WINDOWS
         builder.ConfigureLifecycleEvents(events =>
         {
             events.AddWindows(wndLifecycle =>
@@ -48,20 +47,32 @@ public static class MauiProgram
                 });
             });
         });
-
-        builder.Services.AddSingleton<SerialLogService>();
-        builder.Services.AddSingleton<BratetoConnectionService>();
-        // Expose the connection service as IBratetoConnectionState.
-        builder.Services.AddSingleton<IBratetoConnectionState>(
-            sp => sp.GetRequiredService<BratetoConnectionService>());
-        builder.Services.AddSingleton<BratetoFirmwareService>();
-        builder.Services.AddSingleton<BratetoDataReadService>();
-        builder.Services.AddSingleton<BratetoActiveSelectionService>();
-        builder.Services.AddSingleton<BratetoProfileStateService>();
-        builder.Services.AddSingleton<BratetoConfigEditorStateService>();
-        builder.Services.AddSingleton<BratetoGraFxStateService>();
-        builder.Services.AddSingleton<BladeStyleLibraryService>();
+#endif
 
         return builder.Build();
+    }
+
+    /// <summary>
+    /// Registers Blazor, MudBlazor and every shared service; the web host calls it as well.
+    /// </summary>
+    public static void RegisterServices(IServiceCollection services)
+    {
+        services.AddMauiBlazorWebView();
+        services.AddMudServices();
+        services.AddSingleton<AppUpdateService>();
+        services.AddSingleton<WindowService>();
+        services.AddSingleton<Services.PanelLayoutState>();
+        services.AddSingleton<SerialLogService>();
+        services.AddSingleton<BratetoConnectionService>();
+        // Expose the connection service as IBratetoConnectionState.
+        services.AddSingleton<IBratetoConnectionState>(
+            sp => sp.GetRequiredService<BratetoConnectionService>());
+        services.AddSingleton<BratetoFirmwareService>();
+        services.AddSingleton<BratetoDataReadService>();
+        services.AddSingleton<BratetoActiveSelectionService>();
+        services.AddSingleton<BratetoProfileStateService>();
+        services.AddSingleton<BratetoConfigEditorStateService>();
+        services.AddSingleton<BratetoGraFxStateService>();
+        services.AddSingleton<BladeStyleLibraryService>();
     }
 }

@@ -75,7 +75,7 @@ public sealed class BratetoConnectionService : IBratetoConnectionState, IDisposa
     {
         lock (_sync)
         {
-            if (_transport is null)
+            if (_transport is null || Status != BratetoConnectionStatus.Connected)
             {
                 transport = null;
                 return false;

@@ -16,7 +16,8 @@ namespace ZalmeVan.MauiConfigurator.Services;
 /// </summary>
 public sealed class BratetoFirmwareService
 {
-	private const string ApiEndpoint = "https://firmware.example/api/";
+	private readonly string ApiEndpoint =
+		Environment.GetEnvironmentVariable("BRATETO_FIRMWARE_API") ?? "https://firmware.example/api/";
 	private readonly HttpClient _httpClient = new();
 	private readonly BratetoConnectionService _connectionService;
 	private readonly SerialLogService _logService;
@@ -276,7 +277,7 @@ public sealed class BratetoFirmwareService
 			{
 				ReportProgress(progress, FirmwareUpdateStep.WaitingForReset, $"Reconnect attempt {attempt + 1}/{retries}…");
 				_logService.AddInfo($"[Firmware Update][{FirmwareUpdateStep.WaitingForReset}] Reconnect attempt {attempt + 1}/{retries}.");
-				var connected = await _connectionService.ConnectAsync(refreshPorts: false, ct);
+				var connected = await _connectionService.ConnectAsync(reverseSearch: false, ct);
 				if (connected)
 				{
 					ReportProgress(progress, FirmwareUpdateStep.ResetDetected, $"Saber reconnected on attempt {attempt + 1}.");
@@ -361,7 +362,7 @@ public sealed class BratetoFirmwareService
 			{
 				ReportProgress(progress, FirmwareUpdateStep.WaitingForReboot, $"Normal reconnect attempt {attempt + 1}/{retries}…");
 				_logService.AddInfo($"[Firmware Update][{FirmwareUpdateStep.WaitingForReboot}] Normal reconnect attempt {attempt + 1}/{retries}.");
-				var connected = await _connectionService.ConnectAsync(refreshPorts: false, ct);
+				var connected = await _connectionService.ConnectAsync(reverseSearch: false, ct);
 				if (connected)
 				{
 					ReportProgress(progress, FirmwareUpdateStep.WaitingForReboot, $"Normal connection restored on attempt {attempt + 1}.");

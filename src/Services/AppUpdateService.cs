@@ -1,0 +1,6 @@
+namespace ZalmeVan.MauiConfigurator.Services;
+
+/// <summary>Registered by MauiProgram; nothing calls a member of it yet.</summary>
+public sealed class AppUpdateService
+{
+}
