@@ -145,7 +145,12 @@ public class Commands
             catch (Exception ex)
             {
                 if (port.IsOpen && ReferenceEquals(port, Connection.SaberPort))
+                {
+                    // The link is broken (e.g. the device went away): closing it now lets later
+                    // sends fail at once and lets a watcher see the port closed.
+                    try { port.Close(); } catch { }
                     BratetoDataError?.Invoke(this, new BrateToDataEventArgs($"Read failed on {port.PortName}: {ex.Message}"));
+                }
                 return;
             }
 

@@ -37,13 +37,21 @@ public class SerialPortStream : IDisposable
         return port.ReadLine().TrimEnd('\r');
     }
 
-    public void Close() => _port?.Close();
+    public void Close()
+    {
+        if (_port is { } port)
+            Bounded(port.Close);
+    }
 
     public void Dispose()
     {
-        _port?.Dispose();
+        if (_port is { } port)
+            Bounded(port.Dispose);
         _port = null;
     }
+
+    // Closing a hung-up port that still holds a timed-out write can block for good; give it a second.
+    private static void Bounded(Action close) => Task.Run(close).Wait(1000);
 
     private SerialPort Port => _port ?? throw new InvalidOperationException($"Port {PortName} is not open.");
 }
