@@ -15,7 +15,7 @@ namespace ZalmeVan.MauiConfigurator.Tests;
 /// </summary>
 public sealed class TestHost : BunitContext
 {
-    private static readonly string Root = FindRoot();
+    public static readonly string Root = FindRoot();
     private Process? _saber;
 
     public TestHost(bool startSaber = true)

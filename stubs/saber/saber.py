@@ -155,7 +155,7 @@ class Saber:
         if line == "w-pausetrack":
             self.state["pause"] = "off" if self.state.get("pause") == "on" else "on"
             return "ok " + line, "pause " + self.state["pause"]
-        if name in ("w-track", "w-ltrack", "w-itrack") and (value == "" and "=" not in line or number is not None):
+        if re.fullmatch(r"w-[li]?track(=\d+)?", line):
             try:
                 if name == "w-track":
                     state = self.play("track", self.main_tracks(), number)
@@ -175,15 +175,15 @@ class Saber:
         if name == "selectcolor" and number in self.colors:
             self.color = number
             return "ok " + line, f"color profile {number}"
-        if "=" in line and re.match(r"^[A-Za-z_][\w]*$", name) and name not in ("selectfont", "selectprofile", "selectcolor"):
+        if "=" in line and re.fullmatch(r"[A-Za-z_]\w*", name) and not name.startswith("select"):
             return "ok " + line, self.setting(name, value)
         return "error unknown command: " + line, None
 
 
 def main():
     parser = argparse.ArgumentParser(description="BRATETO saber stand-in on a pseudo-terminal")
-    parser.add_argument("--link", required=True, help="symlink to create for the port")
-    parser.add_argument("--card", required=True, help="the saber's card folder (copied from the sample if missing)")
+    parser.add_argument("--link", required=True, help="symlink made to the port")
+    parser.add_argument("--card", required=True, help="card folder, copied from the sample if missing")
     parser.add_argument("--version", default="3.0.5 31-01-2018 v1.9")
     parser.add_argument("--battery", type=float, default=3.87)
     args = parser.parse_args()

@@ -19,6 +19,8 @@ public class Commands
         Connection = connection;
         connection.ConnectionMade += (_, _) => StartReader();
         connection.BootLoaderConnectionMade += (_, _) => StartReader();
+        connection.ProbeSent += (_, e) => BrateToDataSent?.Invoke(this, e);
+        connection.ProbeReceived += (_, e) => BrateToDataReceived?.Invoke(this, e);
     }
 
     public ResponseParser Parser { get; }

@@ -22,6 +22,9 @@ public class Connection
     public event EventHandler<ConnectionMadeEventArgs>? BootLoaderConnectionMade;
     public event EventHandler? ConnectionLost;
     public event EventHandler? ConnectionAttemptFailed;
+    // The probe's lines; Commands raises them as its own data events.
+    public event EventHandler<BrateToDataEventArgs>? ProbeSent;
+    public event EventHandler<BrateToDataEventArgs>? ProbeReceived;
 
     public bool Connect(bool reverseSearch)
     {
@@ -82,17 +85,20 @@ public class Connection
         return null;
     }
 
-    private static bool Answers(SerialPortStream port, string expected)
+    private bool Answers(SerialPortStream port, string expected)
     {
         try
         {
             port.Open();
             port.WriteLine("hello?");
+            ProbeSent?.Invoke(this, new BrateToDataEventArgs($"hello? ({port.PortName})"));
             var clock = Stopwatch.StartNew();
             while (clock.ElapsedMilliseconds < HelloTimeoutMs)
             {
                 port.ReadTimeout = (int)Math.Max(1, HelloTimeoutMs - clock.ElapsedMilliseconds);
-                if (port.ReadLine().Trim() == expected)
+                var line = port.ReadLine().Trim();
+                ProbeReceived?.Invoke(this, new BrateToDataEventArgs(line));
+                if (line == expected)
                     return true;
             }
         }
@@ -105,7 +111,6 @@ public class Connection
 
     private static void Release(SerialPortStream port)
     {
-        try { port.Close(); } catch { }
         try { port.Dispose(); } catch { }
     }
 }

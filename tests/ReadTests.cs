@@ -1,0 +1,56 @@
+using Bunit;
+using ZalmeVan.FocusNet;
+using ZalmeVan.MauiConfigurator.Components.Shell;
+using ZalmeVan.MauiConfigurator.Services;
+
+namespace ZalmeVan.MauiConfigurator.Tests;
+
+public class ReadTests
+{
+    [Fact]
+    public async Task ReadFillsTheListsFromTheCardWithTheCurrentFontActive()
+    {
+        await using var host = new TestHost();
+        await host.ReadAsync();
+
+        var profiles = host.Get<BratetoProfileStateService>();
+        Assert.Equal(1, host.Get<BratetoDataReadService>().Progress, 3);
+        Assert.Equal(["Obsidian", "Kyber Blue", "Relic", "Ember"], profiles.SoundFonts.Select(f => f.Name));
+        Assert.Equal(["Kyber Blue", "Relic"], profiles.BladeProfiles[1].Fonts.Select(f => f.Name));
+        Assert.Equal("2", profiles.BladeProfiles[1].CrystalConfig.Get("style_grafx1"));
+        Assert.Equal(["Jedi Blue", "Sith Red", "Ember Gold"], profiles.ColorProfiles.Select(c => c.Name));
+        Assert.Equal("70", host.Get<BratetoConfigEditorStateService>().MainConfig.Get("vol"));
+        Assert.Equal(3, profiles.ISaberTrackCount);
+
+        var active = host.Get<BratetoActiveSelectionService>();
+        Assert.Equal("Obsidian", active.SelectedSoundFont.Name);
+        Assert.Equal("Stunt Blade", active.SelectedBladeProfile.Name);
+    }
+
+    [Fact]
+    public async Task ChoosingAFontSendsItsSelectionAndFlagsItAlone()
+    {
+        await using var host = new TestHost();
+        await host.ReadAsync();
+        var panel = host.Render<LeftTabsPanel>();
+
+        panel.FindAll(".brateto-listcard--sound")[1].Click();
+
+        Assert.Equal("selectfont=1", host.Sent.Last());
+        var fonts = host.Get<BratetoProfileStateService>().SoundFonts;
+        Assert.Equal(["Kyber Blue"], fonts.Where(f => f.Selected).Select(f => f.Name));
+        Assert.Equal("Kyber Blue", host.Get<BratetoConfigEditorStateService>().SelectedSoundFont.Name);
+        panel.WaitForAssertion(() => Assert.Contains("Kyber Blue", panel.Find(".brateto-listcard--active").TextContent));
+    }
+
+    [Fact]
+    public async Task ReadWithoutASaberFails()
+    {
+        await using var host = new TestHost(startSaber: false);
+
+        var status = await host.Get<BratetoDataReadService>().ReadAsync(null);
+
+        Assert.NotEqual(FocusApi.ReadSaberStatus.SF_SUCCESS, status);
+        Assert.Empty(host.Get<BratetoProfileStateService>().SoundFonts);
+    }
+}
