@@ -12,7 +12,7 @@ public class ColorProfileEditorTests
     private static async Task<IRenderedComponent<ColorProfileEditor>> OpenFirstColorProfileAsync(TestHost host)
     {
         await host.ReadAsync();
-        var panel = host.Render<LeftTabsPanel>();
+        var panel = host.LeftPanel("Color profiles");
         panel.FindAll(".brateto-listcard--color")[0].Click();
         Assert.Equal("selectcolor=1", host.Sent.Last());
         return host.Render<ColorProfileEditor>();

@@ -19,7 +19,7 @@ public class ConfigEditorTests
     {
         await using var host = new TestHost();
         await host.ReadAsync();
-        host.Render<LeftTabsPanel>().FindAll(".brateto-listcard--blade")[0].Click();
+        host.LeftPanel("Blade profiles").FindAll(".brateto-listcard--blade")[0].Click();
         var editor = host.Render<ConfigEditor>();
 
         ChangeField(editor, "brightness", "55");

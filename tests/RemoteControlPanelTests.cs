@@ -13,13 +13,14 @@ public class RemoteControlPanelTests
         await host.ConnectAsync();
         var panel = host.Render<RemoteControlPanel>();
         var sent = new List<string>();
+        panel.WaitForAssertion(() => Assert.Equal(70, panel.FindComponents<MudSlider<int>>()[0].Instance.Value));
 
         foreach (var index in Enumerable.Range(0, panel.FindAll(".brateto-remote-grid button").Count))
         {
             panel.FindAll(".brateto-remote-grid button")[index].Click();
             sent.Add(host.Sent.Last());
         }
-        panel.FindAll(".brateto-remote-grid button").First(b => b.TextContent == "Lockup off").Click();
+        panel.FindAll(".brateto-remote-grid button").First(b => b.TextContent.Trim() == "Lockup off").Click();
         sent.Add(host.Sent.Last());
 
         Assert.Equal(["poweron", "poweroff", "clash", "stab", "swing", "spin", "slash", "blaster", "force", "forceclash",

@@ -24,6 +24,7 @@ public sealed class TestHost : BunitContext
         Environment.SetEnvironmentVariable("SERIAL_PORTS", Link);
         JSInterop.Mode = JSRuntimeMode.Loose;
         MauiProgram.RegisterServices(Services);
+        Render<MudPopoverProvider>();
         if (startSaber)
             StartSaber();
     }
@@ -71,9 +72,21 @@ public sealed class TestHost : BunitContext
 
     public async Task ReadAsync()
     {
+        // MainLayout starts these before any read, so they see what it finds.
+        Get<BratetoProfileStateService>();
+        Get<BratetoGraFxStateService>();
+        Get<BratetoConfigEditorStateService>();
         await ConnectAsync();
         var status = await Get<BratetoDataReadService>().ReadAsync(Connection.FirmwareVersion);
         Assert.Equal(ZalmeVan.FocusNet.FocusApi.ReadSaberStatus.SF_SUCCESS, status);
+    }
+
+    /// <summary>Renders the left panel on the given tab, as a click on the tab shows it.</summary>
+    public IRenderedComponent<Components.Shell.LeftTabsPanel> LeftPanel(string tab)
+    {
+        var panel = Render<Components.Shell.LeftTabsPanel>();
+        panel.FindAll(".mud-tab").First(t => t.TextContent.Contains(tab)).Click();
+        return panel;
     }
 
     public static void Until(Func<bool> condition, int timeoutMs = 5000)

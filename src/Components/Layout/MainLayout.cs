@@ -19,6 +19,10 @@ public class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private PanelLayoutState LayoutState { get; set; } = null!;
     [Inject] private IDialogService DialogService { get; set; } = null!;
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
+    // Injected so that they listen to the API before the first read; nothing else here uses them.
+    [Inject] private BratetoProfileStateService ProfileState { get; set; } = null!;
+    [Inject] private BratetoGraFxStateService GraFxState { get; set; } = null!;
+    [Inject] private BratetoConfigEditorStateService EditorState { get; set; } = null!;
 
     private string? _statusMessage;
     private string? _battery;

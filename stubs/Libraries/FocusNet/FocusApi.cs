@@ -94,7 +94,7 @@ public class FocusApi
         var folders = CardFiles.NumberedFolders(Path.Combine(drive, "grafx"));
         for (int i = 0; i < folders.Count; i++)
         {
-            var config = ReadGraFx(i, folders[i].Path);
+            var config = ReadGraFx(folders[i].Number, folders[i].Path);
             GraFxConfigs.Add(config);
             SdService.OnGraFxDiscovered(config);
             Report($"ReadGraFx {i + 1}/{folders.Count}");
@@ -173,11 +173,12 @@ public class FocusApi
         ISaberTrackCount = CardFiles.CountFiles(Path.Combine(drive, "isaber"));
     }
 
-    private static GraFxConfig ReadGraFx(int index, string folder)
+    private static GraFxConfig ReadGraFx(int number, string folder)
     {
         return new GraFxConfig
         {
-            Index = index,
+            // The folder's number, as style_grafx settings name it.
+            Index = number,
             Name = Path.GetFileName(folder),
             BitmapImages = Directory.GetFiles(folder, "*.bmp")
                 .Order(StringComparer.Ordinal)
