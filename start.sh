@@ -6,7 +6,7 @@ work=$(mktemp -d /tmp/brateto.XXXXXX)
 export SERIAL_PORTS="$work/saber"
 export BRATETO_FIRMWARE_API="http://127.0.0.1:5081/api/"
 
-dotnet build stubs/Host -v quiet -nologo
+dotnet build stubs/Host -v quiet -nologo -clp:ErrorsOnly
 python3 stubs/saber/saber.py --link "$SERIAL_PORTS" --card "$work/card" &
 saber=$!
 python3 stubs/firmware/server.py --port 5081 &

@@ -44,7 +44,6 @@ public class LeftTabsPanel : ComponentBase, IDisposable
 
             panel.OpenComponent<MudTabs>(8);
             panel.AddComponentParameter(9, "Class", "brateto-tabs");
-            panel.AddComponentParameter(10, "Dense", true);
             panel.AddComponentParameter(11, "ApplyEffectsToContainer", true);
             panel.AddComponentParameter(12, "PanelClass", "brateto-panel-body");
             panel.AddComponentParameter(18, "MinimumTabWidth", "0px");

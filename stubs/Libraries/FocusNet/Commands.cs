@@ -107,6 +107,8 @@ public class Commands
             return false;
         }
 
+        // Raised before the write, so that the line is logged ahead of its reply.
+        BrateToDataSent?.Invoke(this, new BrateToDataEventArgs(command));
         try
         {
             lock (_writeLock)
@@ -117,7 +119,6 @@ public class Commands
             BratetoDataError?.Invoke(this, new BrateToDataEventArgs($"Send failed: {command}: {ex.Message}"));
             return false;
         }
-        BrateToDataSent?.Invoke(this, new BrateToDataEventArgs(command));
         return true;
     }
 
