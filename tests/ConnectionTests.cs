@@ -19,6 +19,11 @@ public class ConnectionTests
         TestHost.Until(() => battery is not null);
         Assert.Equal(3.87, battery!.Voltage, 2);
         Assert.Equal(67, battery.Percentage);
+
+        // The config reply carries the volumes, and the version string its "v" token and date.
+        Assert.Equal(new BratetoVolumeSettings(70, 40, 50), await host.Connection.ReadVolumesAsync());
+        Assert.Equal("v1.9", host.Connection.FirmwareVersion);
+        Assert.Equal(new DateTime(2018, 1, 31), host.Connection.FirmwareDate);
     }
 
     [Fact]

@@ -11,10 +11,14 @@ public class ReadTests
     public async Task ReadFillsTheListsFromTheCardWithTheCurrentFontActive()
     {
         await using var host = new TestHost();
+        var progress = new List<double>();
+        host.Get<BratetoDataReadService>().ProgressChanged += (_, e) => progress.Add(e.Progress);
         await host.ReadAsync();
 
         var profiles = host.Get<BratetoProfileStateService>();
-        Assert.Equal(1, host.Get<BratetoDataReadService>().Progress, 3);
+        Assert.Equal(progress.Order(), progress);
+        Assert.Contains(progress, p => Math.Abs(p - (0.6 + 0.4 / 3)) < 1e-9);
+        Assert.Equal(1, progress.Last(), 3);
         Assert.Equal(["Obsidian", "Kyber Blue", "Relic", "Ember"], profiles.SoundFonts.Select(f => f.Name));
         Assert.Equal(["Kyber Blue", "Relic"], profiles.BladeProfiles[1].Fonts.Select(f => f.Name));
         Assert.Equal("2", profiles.BladeProfiles[1].CrystalConfig.Get("style_grafx1"));

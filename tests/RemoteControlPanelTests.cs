@@ -10,8 +10,8 @@ public class RemoteControlPanelTests
     public async Task EveryControlSendsItsCommand()
     {
         await using var host = new TestHost();
-        await host.ConnectAsync();
         var panel = host.Render<RemoteControlPanel>();
+        await host.ConnectAsync();
         var sent = new List<string>();
         panel.WaitForAssertion(() => Assert.Equal(70, panel.FindComponents<MudSlider<int>>()[0].Instance.Value));
 

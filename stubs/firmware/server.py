@@ -7,7 +7,7 @@ def version_key(name):
     return tuple(int(n) for n in re.findall(r"\d+", name))
 
 
-def load_packages(folder, port):
+def load_packages(folder, host):
     """Each vX.Y.dat whose first line is "<build> <dd-mm-yyyy> vX.Y"; the newest first."""
     found = []
     for file in os.listdir(folder):
@@ -27,7 +27,7 @@ def load_packages(folder, port):
     packages = []
     for number, p in enumerate(found, start=1):  # ids follow the version order
         packages.append({"firmwareVersionId": number, "versionName": p["versionName"],
-                         "downloadUrl": f"http://127.0.0.1:{port}/api/firmwareversions/download/{number}",
+                         "downloadUrl": f"http://{host}/api/firmwareversions/download/{number}",
                          "currentVersion": number == len(found), "releaseDate": p["releaseDate"],
                          "releaseType": "stable", "changelog": p["changelog"], "file": p["file"]})
     return packages[::-1]
@@ -35,7 +35,7 @@ def load_packages(folder, port):
 
 class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
-        packages = load_packages(self.server.folder, self.server.server_port)
+        packages = load_packages(self.server.folder, self.headers.get("Host", f"127.0.0.1:{self.server.server_port}"))
         public = [{k: v for k, v in p.items() if k != "file"} for p in packages]
         path = self.path.split("?")[0]
         if path == "/api/firmwareversions/versions":

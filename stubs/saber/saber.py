@@ -52,10 +52,14 @@ class Saber:
         self.bootloader = False
         self.state = {}
         self.track = None
+        self.load()
+
+    def load(self):
+        """Reads the card's files, as the saber does when it gets its card back."""
         self.main = read_flat(self.path("config.ini"))
         self.blades = read_sections(self.path("blades.ini"))
         self.colors = read_sections(self.path("colors.ini"))
-        folders = [n for n in os.listdir(card) if re.match(r"^\d+-.+", n) and os.path.isdir(self.path(n))]
+        folders = [n for n in os.listdir(self.card) if re.match(r"^\d+-.+", n) and os.path.isdir(self.path(n))]
         self.fonts = sorted(folders, key=lambda n: int(n.split("-", 1)[0]))
         self.font_ini = {n: read_flat(self.path(n, "font.ini")) for n in self.fonts}
         self.select_font(int(self.main.get("font", "0")))
@@ -127,6 +131,7 @@ class Saber:
             m = self.main
             return f"config={self.version};vol={m.get('vol', '0')};beep={m.get('beep', '0')};menuvol={m.get('menuvol', '0')}", None
         if line == "massstorage":
+            self.load()  # takes back what the computer changed on the card since the last time
             return "drive=" + os.path.abspath(self.card), "mass storage on"
         if line == "bootloader":
             self.bootloader = True

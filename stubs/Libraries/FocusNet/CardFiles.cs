@@ -9,7 +9,7 @@ internal static class CardFiles
     /// <summary>The name=value lines of a file without sections; a missing file gives an empty config.</summary>
     public static CrystalConfig ReadFlat(string path)
     {
-        var config = new CrystalConfig { FilePath = path };
+        var config = new CrystalConfig();
         if (File.Exists(path))
             config.BratetoProperties = ReadSections(path).SelectMany(s => s.Properties).ToList();
         return config;

@@ -23,10 +23,6 @@ public class FocusApi
     public List<ColorProfile> ColorProfiles { get; } = new();
     public CrystalConfig? MainConfig { get; private set; }
     public int ISaberTrackCount { get; private set; }
-    public List<GraFxConfig> GraFxConfigs { get; } = new();
-
-    /// <summary>Why the last read failed, or null after a successful one.</summary>
-    public string? LastError { get; private set; }
 
     public event EventHandler<ImportActivityChangedEventArgs>? ImportActivityChanged;
 
@@ -42,13 +38,12 @@ public class FocusApi
         {
             status = Read(firmwareVersion);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            LastError = ex.Message;
             status = ReadSaberStatus.SF_ERROR_NO_SD_CARD;
         }
         if (status != ReadSaberStatus.SF_SUCCESS)
-            Clear(keepError: true);
+            Clear();
         Report(string.Empty);
         return status;
     }
@@ -56,25 +51,25 @@ public class FocusApi
     private ReadSaberStatus Read(string? firmwareVersion)
     {
         if (_commands.Connection.SaberPort is not { IsOpen: true })
-            return Fail(ReadSaberStatus.SF_ERROR_NO_CONNECTION, "No saber connected.");
+            return ReadSaberStatus.SF_ERROR_NO_CONNECTION;
         Report("Connecting");
         Report("Link ID"); // the serial link carries no ID
         Report("Check backup path"); // no backups are kept
 
         if (_commands.ReadConfig() is null)
-            return Fail(ReadSaberStatus.SF_ERROR_READING_CONFIG, "No config reply.");
+            return ReadSaberStatus.SF_ERROR_READING_CONFIG;
         Report("ReadConfig");
 
         SdService.CheckAndSetupMassStorage();
         var drive = SdService.SaberDrive;
         if (drive is null)
-            return Fail(ReadSaberStatus.SF_ERROR_NO_SD_CARD, "No drive reply.");
+            return ReadSaberStatus.SF_ERROR_NO_SD_CARD;
         Report("CheckAndSetupMassStorage");
         Report("RESTORE BACKUPS IF REQUESTED"); // nothing to restore
 
         var configPath = Path.Combine(drive, "config.ini");
         if (!Directory.Exists(drive) || !File.Exists(configPath))
-            return Fail(ReadSaberStatus.SF_ERROR_NO_SD_CARD, $"No card with config.ini at {drive}.");
+            return ReadSaberStatus.SF_ERROR_NO_SD_CARD;
         Report("Checking sd-health");
 
         SdService.FirmwareVersion ??= firmwareVersion;
@@ -95,7 +90,6 @@ public class FocusApi
         for (int i = 0; i < folders.Count; i++)
         {
             var config = ReadGraFx(folders[i].Number, folders[i].Path);
-            GraFxConfigs.Add(config);
             SdService.OnGraFxDiscovered(config);
             Report($"ReadGraFx {i + 1}/{folders.Count}");
         }
@@ -109,7 +103,7 @@ public class FocusApi
         {
             if (!int.TryParse(name, out var number))
                 continue;
-            var config = new CrystalConfig { FilePath = path, BratetoProperties = properties };
+            var config = new CrystalConfig { BratetoProperties = properties };
             BladeProfiles.Add(new BladeProfile
             {
                 Index = number - 1,
@@ -127,7 +121,7 @@ public class FocusApi
         {
             if (!int.TryParse(name, out var number))
                 continue;
-            var c = new CrystalConfig { FilePath = path, BratetoProperties = properties };
+            var c = new CrystalConfig { BratetoProperties = properties };
             ColorProfiles.Add(new ColorProfile
             {
                 Index = number - 1,
@@ -201,22 +195,13 @@ public class FocusApi
     private static string? Get(List<BratetoProperty> properties, string name) =>
         new CrystalConfig { BratetoProperties = properties }.Get(name);
 
-    private ReadSaberStatus Fail(ReadSaberStatus status, string error)
-    {
-        LastError = error;
-        return status;
-    }
-
-    private void Clear(bool keepError = false)
+    private void Clear()
     {
         SoundFonts.Clear();
         BladeProfiles.Clear();
         ColorProfiles.Clear();
-        GraFxConfigs.Clear();
         MainConfig = null;
         ISaberTrackCount = 0;
-        if (!keepError)
-            LastError = null;
     }
 
     private void Report(string activity) =>

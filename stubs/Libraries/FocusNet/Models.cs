@@ -10,7 +10,6 @@ public class BratetoProperty
 /// <summary>The name=value settings of one config file on the card.</summary>
 public class CrystalConfig
 {
-    public string FilePath { get; set; } = string.Empty;
     public List<BratetoProperty> BratetoProperties { get; set; } = new();
 
     public string? Get(string name) =>
