@@ -10,7 +10,7 @@ namespace ZalmeVan.MauiConfigurator.Tests;
 public class FirmwareTests
 {
     /// <summary>Starts the firmware package server stand-in on a free port and points the setting at it.</summary>
-    private static Process StartServer(TestHost host)
+    private static FirmwareServer StartServer()
     {
         var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
@@ -28,50 +28,45 @@ public class FirmwareTests
             using var client = new TcpClient();
             try { client.Connect(System.Net.IPAddress.Loopback, port); return true; } catch { return false; }
         });
-        return server;
+        return new FirmwareServer(server);
+    }
+
+    private sealed class FirmwareServer(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            process.Kill();
+            process.Dispose();
+        }
     }
 
     [Fact]
     public async Task TheVersionsAreTheServersPackagesWithTheNewestCurrent()
     {
         await using var host = new TestHost(startSaber: false);
-        using var server = StartServer(host);
-        try
-        {
-            var versions = await host.Get<BratetoFirmwareService>().GetVersionsAsync();
+        using var server = StartServer();
+        var versions = await host.Get<BratetoFirmwareService>().GetVersionsAsync();
 
-            Assert.Equal(["v2.1", "v2.0", "v1.9"], versions.Select(v => v.VersionName));
-            Assert.Equal(["v2.1"], versions.Where(v => v.CurrentVersion).Select(v => v.VersionName));
-        }
-        finally
-        {
-            server.Kill();
-        }
+        Assert.Equal(["v2.1", "v2.0", "v1.9"], versions.Select(v => v.VersionName));
+        Assert.Equal(["v2.1"], versions.Where(v => v.CurrentVersion).Select(v => v.VersionName));
     }
 
     [Fact]
     public async Task AFullUpdateReachesCompleteAndTheSaberRunsTheNewVersion()
     {
         await using var host = new TestHost();
-        using var server = StartServer(host);
-        try
-        {
-            await host.ConnectAsync();
-            var service = host.Get<BratetoFirmwareService>();
-            var newest = (await service.GetVersionsAsync()).Single(v => v.CurrentVersion);
-            var steps = new List<FirmwareUpdateStep>();
+        using var server = StartServer();
+        await host.ConnectAsync();
+        var service = host.Get<BratetoFirmwareService>();
+        var newest = (await service.GetVersionsAsync()).Single(v => v.CurrentVersion);
+        var steps = new List<FirmwareUpdateStep>();
 
-            await service.RunUpdateAsync(newest, new SyncProgress(p => steps.Add(p.Step)), CancellationToken.None);
+        await service.RunUpdateAsync(newest, new SyncProgress(p => steps.Add(p.Step)), CancellationToken.None);
 
-            Assert.Equal(FirmwareUpdateStep.Complete, steps.Last());
-            Assert.Equal(Enum.GetValues<FirmwareUpdateStep>(), steps.Distinct().Order());
-            Assert.Equal("v2.1", host.Connection.FirmwareVersion);
-            Assert.False(File.Exists(Path.Combine(host.Card, "fw.dat")));
-        }
-        finally
-        {
-            server.Kill();
-        }
+        Assert.Equal(FirmwareUpdateStep.Complete, steps.Last());
+        Assert.Equal(Enum.GetValues<FirmwareUpdateStep>(), steps.Distinct().Order());
+        Assert.Equal("v2.1", host.Connection.FirmwareVersion);
+        Assert.False(File.Exists(Path.Combine(host.Card, "fw.dat")));
     }
 
     [Fact]
