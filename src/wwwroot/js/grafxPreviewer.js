@@ -14,6 +14,7 @@ window.grafxPreviewer = (function () {
     var delay = 25;
     var timer = 0;
     var frame = -1;          // last frame drawn (-1 = none yet)
+    var playWanted = false;  // play asked for before init gave the canvas
 
     function getCanvas() {
         var c = canvasId ? document.getElementById(canvasId) : null;
@@ -72,6 +73,7 @@ window.grafxPreviewer = (function () {
     }
 
     function play() {
+        playWanted = !ref;
         if (!ref || !rows || !rows.length) return;
         stop();
         step();
@@ -83,10 +85,10 @@ window.grafxPreviewer = (function () {
             stop();
             ref = dotnetRef;
             canvasId = id;
+            if (playWanted) play();   // a bitmap loaded and played before the canvas was there
         },
 
         loadBitmap: function (frames, width, delayMs) {
-            if (!ref) return;
             rows = Array.isArray(frames) ? frames : [];
             var first = rows.length ? rows[0] : null;
             ledCount = width > 0 ? width : (first ? first.length : 0);
@@ -97,7 +99,7 @@ window.grafxPreviewer = (function () {
 
         play: play,
 
-        stop: function () { stop(); },
+        stop: function () { playWanted = false; stop(); },
 
         seekFrame: function (index) {
             if (!ref || !rows || !rows.length) return;
@@ -115,6 +117,7 @@ window.grafxPreviewer = (function () {
             stop();
             ref = null;
             rows = null;
+            playWanted = false;
             frame = -1;
         }
     };
