@@ -23,7 +23,22 @@ public sealed class WindowService
     }
 #endif
 
+    // Elsewhere a no-op: the web view's CSS already shows the cursor.
     public static void SetNativeCursor(string cursor)
     {
+#if WINDOWS
+        if (_window?.Content is not Microsoft.UI.Xaml.UIElement content)
+            return;
+        var shape = cursor switch
+        {
+            "col-resize" => Microsoft.UI.Input.InputSystemCursorShape.SizeWestEast,
+            "row-resize" => Microsoft.UI.Input.InputSystemCursorShape.SizeNorthSouth,
+            _ => Microsoft.UI.Input.InputSystemCursorShape.Arrow
+        };
+        // ProtectedCursor is protected on UIElement.
+        typeof(Microsoft.UI.Xaml.UIElement)
+            .GetProperty("ProtectedCursor", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?
+            .SetValue(content, Microsoft.UI.Input.InputSystemCursor.Create(shape));
+#endif
     }
 }

@@ -38,6 +38,7 @@ window.bratetoSplitter = (function () {
         try { splitter.setPointerCapture(e.pointerId); } catch (err) { }
         document.body.classList.add(side === 'bottom' ? 'brateto-resizing-row' : 'brateto-resizing-col');
         document.body.setAttribute('data-brateto-dragging', side);
+        ref.invokeMethodAsync('SetNativeCursor', side === 'bottom' ? 'row-resize' : 'col-resize').catch(function () { });
     }
 
     function onPointerMove(e) {
@@ -55,6 +56,7 @@ window.bratetoSplitter = (function () {
         drag = null;
         document.body.classList.remove('brateto-resizing-row', 'brateto-resizing-col');
         document.body.removeAttribute('data-brateto-dragging');
+        if (ref) ref.invokeMethodAsync('SetNativeCursor', 'default').catch(function () { });
         // A pending value (if any) is still sent by the scheduled animation frame.
     }
 
