@@ -31,6 +31,23 @@ public class GraFxPreviewerTests
     }
 
     [Fact]
+    public async Task APostoffBitmapPlaysWithItsStagesDelay()
+    {
+        await using var host = new TestHost();
+        var fire = Path.Combine(host.Card, "grafx", "1-Fire");
+        File.Copy(Path.Combine(fire, "poweroff.bmp"), Path.Combine(fire, "postoff.bmp"));
+        File.AppendAllText(Path.Combine(fire, "grafx.ini"), "\n[postoff]\ndelay=35\n");
+        await host.ReadAsync();
+        host.Get<BratetoConfigEditorStateService>().SelectBladeProfile(host.Get<BratetoProfileStateService>().BladeProfiles[0]);
+        var previewer = host.Render<GraFxPreviewer>();
+
+        previewer.FindAll(".brateto-grafx-bitmap-chips .mud-chip").First(c => c.TextContent.Contains("postoff")).Click();
+
+        previewer.WaitForAssertion(() => Assert.Equal(35, host.JSInterop.Invocations["grafxPreviewer.loadBitmap"].Last().Arguments[2]));
+        Assert.DoesNotContain("Stage configuration not found", previewer.Markup);
+    }
+
+    [Fact]
     public async Task ABladeWithoutALinkShowsTheWarningWithTheFolderCount()
     {
         await using var host = new TestHost();

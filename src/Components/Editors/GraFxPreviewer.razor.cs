@@ -446,12 +446,16 @@ namespace ZalmeVan.MauiConfigurator.Components.Editors
         }
 
         /// <summary>
-        /// The event may be raised off the UI thread, so the re-render goes through InvokeAsync.
+        /// The event may be raised off the UI thread, so the reload and the re-render go through
+        /// InvokeAsync.
         /// </summary>
         private void OnGraFxStateChanged(object sender, EventArgs e)
         {
-            LoadState();
-            InvokeAsync(StateHasChanged);
+            InvokeAsync(() =>
+            {
+                LoadState();
+                StateHasChanged();
+            });
         }
 
         /// <summary>
@@ -461,22 +465,26 @@ namespace ZalmeVan.MauiConfigurator.Components.Editors
         /// </summary>
         private void OnEditorStateChanged(object sender, EventArgs e)
         {
-            // When editor selection changes, refresh linked configs
-            var prev = _selectedBladeProfile;
-            _selectedBladeProfile = EditorState.SelectedBladeProfile;
-            // This compares references, so a different object for the same profile still counts as
-            // a change.
-            if (_selectedBladeProfile != prev)
+            // The main config found during a read raises this off the UI thread.
+            InvokeAsync(() =>
             {
-                _linkedConfigs = GraFxState.GetLinkedGraFxConfigs(_selectedBladeProfile);
-                if (_linkedConfigs.Count > 0)
+                // When editor selection changes, refresh linked configs
+                var prev = _selectedBladeProfile;
+                _selectedBladeProfile = EditorState.SelectedBladeProfile;
+                // This compares references, so a different object for the same profile still counts
+                // as a change.
+                if (_selectedBladeProfile != prev)
                 {
-                    var first = _linkedConfigs[0].Config;
-                    _selectedConfigIndex = first.Index;
-                    LoadBitmapsForConfig(first);
+                    _linkedConfigs = GraFxState.GetLinkedGraFxConfigs(_selectedBladeProfile);
+                    if (_linkedConfigs.Count > 0)
+                    {
+                        var first = _linkedConfigs[0].Config;
+                        _selectedConfigIndex = first.Index;
+                        LoadBitmapsForConfig(first);
+                    }
                 }
-            }
-            InvokeAsync(StateHasChanged);
+                StateHasChanged();
+            });
         }
 
         /// <summary>
@@ -623,7 +631,7 @@ namespace ZalmeVan.MauiConfigurator.Components.Editors
             else if (nameLower.Contains("poweron")) stageName = "poweron";
             else if (nameLower.Contains("normal")) stageName = "normal";
             else if (nameLower.Contains("poweroff")) stageName = "poweroff";
-            else if (nameLower.Contains("pstoff")) stageName = "postoff";
+            else if (nameLower.Contains("postoff")) stageName = "postoff";
             else if (nameLower.Contains("forever")) stageName = "forever";
             else if (nameLower.Contains("lockup")) stageName = "lockup";
 
