@@ -48,6 +48,20 @@ public class ReadTests
     }
 
     [Fact]
+    public async Task ChoosingABladeSelectsTheNumberItsCardShows()
+    {
+        await using var host = new TestHost();
+        await host.ReadAsync();
+        // A profile whose visible number the library left unset shows Index + 1.
+        host.Get<BratetoProfileStateService>().BladeProfiles[1].VisibleIndex = 0;
+        var card = host.LeftPanel("Blade profiles").FindAll(".brateto-listcard--blade")[1];
+
+        Assert.Equal("2", card.QuerySelector(".brateto-listcard__index")!.TextContent);
+        card.Click();
+        Assert.Equal("selectprofile=2", host.Sent.Last());
+    }
+
+    [Fact]
     public async Task ReadWithoutASaberFails()
     {
         await using var host = new TestHost(startSaber: false);

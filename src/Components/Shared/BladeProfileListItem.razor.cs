@@ -74,9 +74,8 @@ public class BladeProfileListItem : ComponentBase
             return;
         }
 
-        // Unlike the display rules, this treats a VisibleIndex of 0 as valid and sends it
-        // unchanged. It falls back to the 0-based Index only when VisibleIndex is negative.
-        var visible = Profile.VisibleIndex >= 0 ? Profile.VisibleIndex : Profile.Index;
+        // The same 1-based rule as the display, so the profile the card shows is the one selected.
+        var visible = DisplayIndex;
         transport.SendRaw($"selectprofile={visible}");
 
         // OnSelected is raised after SendRaw, so the parent sees the selection only once the
