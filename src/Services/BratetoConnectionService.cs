@@ -21,8 +21,8 @@ namespace ZalmeVan.MauiConfigurator.Services;
 public sealed class BratetoConnectionService : IBratetoConnectionState, IDisposable
 {
     /// <summary>
-    /// Guards the object graph fields. Status, PortName and the firmware fields are written outside
-    /// it.
+    /// Guards the object graph and monitor fields. Status, PortName and the firmware fields are
+    /// written outside it.
     /// </summary>
     private readonly object _sync = new();
     private readonly SerialLogService _logService;
@@ -644,11 +644,15 @@ public sealed class BratetoConnectionService : IBratetoConnectionState, IDisposa
     /// </summary>
     private void StartConnectionMonitor()
     {
-        StopConnectionMonitor();
+        lock (_sync)
+        {
+            StopConnectionMonitor();
 
-        var cts = new CancellationTokenSource();
-        _monitorCts = cts;
-        _monitorTask = Task.Run(() => MonitorConnectionAsync(cts.Token));
+            var cts = new CancellationTokenSource();
+            var token = cts.Token;
+            _monitorCts = cts;
+            _monitorTask = Task.Run(() => MonitorConnectionAsync(token));
+        }
     }
 
     /// <summary>
@@ -656,10 +660,13 @@ public sealed class BratetoConnectionService : IBratetoConnectionState, IDisposa
     /// </summary>
     private void StopConnectionMonitor()
     {
-        _monitorCts?.Cancel();
-        _monitorCts?.Dispose();
-        _monitorCts = null;
-        _monitorTask = null;
+        lock (_sync)
+        {
+            _monitorCts?.Cancel();
+            _monitorCts?.Dispose();
+            _monitorCts = null;
+            _monitorTask = null;
+        }
     }
 
     /// <summary>
@@ -699,10 +706,10 @@ public sealed class BratetoConnectionService : IBratetoConnectionState, IDisposa
                 {
                     _logService?.AddInfo("Connection monitor: serial port lost. Disconnected...");
                     var lostPort = PortName;
-                    PortName = null;
                     SetStatus(
                         BratetoConnectionStatus.ConnectionLost,
                         message: $"Connection to {lostPort} was lost.");
+                    PortName = null;
                     SetStatus(BratetoConnectionStatus.Disconnected);
                     return;
                 }

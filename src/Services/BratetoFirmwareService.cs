@@ -124,7 +124,7 @@ public sealed class BratetoFirmwareService
 			ReportProgress(progress, FirmwareUpdateStep.Verifying, "Verifying firmware version…");
 			var confirmedVersion = await VerifyFirmwareVersionAsync(version, progress, ct);
 
-			if (confirmedVersion is not null)
+			if (string.Equals(confirmedVersion, version.VersionName, StringComparison.OrdinalIgnoreCase))
 			{
 				ReportProgress(progress, FirmwareUpdateStep.VerifyDone, $"Verified: {confirmedVersion}");
 				ReportProgress(progress, FirmwareUpdateStep.Complete, $"Firmware update complete — running {confirmedVersion}.");

@@ -474,6 +474,11 @@ public class MusicPlayer : ComponentBase, IDisposable
     private void SaveConfig()
     {
         // Asks the board to save its current settings.
+        if (!ConnectionState.TryGetTransport(out _))
+        {
+            Snackbar.Add("Connect to a BRATETO device first.", Severity.Warning);
+            return;
+        }
         TryExecute(t => t.SaveConfig());
         Snackbar.Add("Config saved.", Severity.Success);
     }
