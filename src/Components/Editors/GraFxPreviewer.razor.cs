@@ -532,10 +532,9 @@ namespace ZalmeVan.MauiConfigurator.Components.Editors
             if (_activeBitmaps.Count > 0)
             {
                 _selectedBitmapName = _activeBitmaps[0].Name;
-                // The first bitmap is loaded through InvokeAsync so that callers running outside
-                // the renderer's sync context, such as state change events, still reach the JS
-                // interop and StateHasChanged on the right context. The call is not awaited, so
-                // the caller returns before the bitmap is loaded.
+                // The first bitmap is loaded through InvokeAsync, so the JS interop and
+                // StateHasChanged run on the renderer's context. The call is not awaited, so the
+                // caller returns before the bitmap is loaded.
                 _ = InvokeAsync(async () =>
                 {
                     await OnBitmapSelected(_selectedBitmapName);
