@@ -10,13 +10,12 @@ public sealed class BratetoConnectionChangedEventArgs : EventArgs
     public BratetoConnectionChangedEventArgs(
         BratetoConnectionStatus status, 
         string? portName = null, 
-        string? AIMsg = null,
+        string? message = null,
         Exception? error = null)
     {
         Status = status;
         PortName = portName;
-        // The AIMsg argument becomes Message.
-        Message = AIMsg;
+        Message = message;
         Error = error;
     }
 

@@ -458,7 +458,7 @@ public sealed class BratetoConnectionService : IBratetoConnectionState, IDisposa
             new BratetoConnectionChangedEventArgs(
                 status: status,
                 portName: PortName,
-                AIMsg: message,
+                message: message,
                 error: error));
     }
 
