@@ -612,7 +612,7 @@ public sealed class BratetoConnectionService : IBratetoConnectionState, IDisposa
         {
             if (trackNo is int value)
             {
-                _commands.SendCommand((string)$"w-ltrack={value}");
+                _commands.SendCommand($"w-ltrack={value}");
             }
             else
             {
@@ -624,7 +624,7 @@ public sealed class BratetoConnectionService : IBratetoConnectionState, IDisposa
         {
             if (trackNo is int value)
             {
-                _commands.SendCommand((string)$"w-itrack={value}");
+                _commands.SendCommand($"w-itrack={value}");
             }
             else
             {
