@@ -150,20 +150,18 @@ public class ColorProfileEditor : ComponentBase, IDisposable
             __builder2.AddAttribute(59, "class", "brateto-color-rows");
             foreach (var row in _colorRows)
             {
-                var currentRow = row;
-                var isExpanded = currentRow.RowIndex == _expandedRow;
+                var isExpanded = row.RowIndex == _expandedRow;
                 __builder2.OpenElement(60, "div");
                 __builder2.AddAttribute(61, "class", "brateto-color-grid");
-                foreach (var entry in currentRow.Entries)
+                foreach (var entry in row.Entries)
                 {
-                    var currentEntry = entry;
                     __builder2.OpenElement(62, "div");
                     // Every card in the expanded row gets the active class, not just the one that
                     // was clicked.
                     __builder2.AddAttribute(63, "class", "brateto-color-card " + (isExpanded ? "brateto-color-card--active" : ""));
                     __builder2.AddAttribute(64, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () =>
                     {
-                        ToggleExpandRow(currentRow.RowIndex);
+                        ToggleExpandRow(row.RowIndex);
                     }));
                     __builder2.OpenElement(65, "div");
                     __builder2.AddAttribute(66, "class", "brateto-color-card-header");
@@ -171,7 +169,7 @@ public class ColorProfileEditor : ComponentBase, IDisposable
                     __builder2.AddAttribute(68, "class", "brateto-color-swatch");
                     // The swatch uses only R, G and B, so the alpha (W) value does not affect its
                     // look.
-                    __builder2.AddAttribute(69, "style", "background: " + GetSwatchColor(currentEntry) + ";");
+                    __builder2.AddAttribute(69, "style", "background: " + GetSwatchColor(entry) + ";");
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(70, "\r\n                                    ");
                     __builder2.OpenElement(71, "div");
@@ -180,7 +178,7 @@ public class ColorProfileEditor : ComponentBase, IDisposable
                     __builder2.AddComponentParameter(74, "Typo", MudBlazor.Typo.subtitle2);
                     __builder2.AddAttribute(75, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder3) =>
                     {
-                        __builder3.AddContent(76, currentEntry.Label);
+                        __builder3.AddContent(76, entry.Label);
                     }));
                     __builder2.CloseComponent();
                     __builder2.AddMarkupContent(77, "\r\n                                        ");
@@ -189,7 +187,7 @@ public class ColorProfileEditor : ComponentBase, IDisposable
                     __builder2.AddComponentParameter(80, "Class", "brateto-muted");
                     __builder2.AddAttribute(81, "ChildContent", (RenderFragment)((RenderTreeBuilder __builder3) =>
                     {
-                        __builder3.AddContent(82, currentEntry.BratetoName);
+                        __builder3.AddContent(82, entry.BratetoName);
                     }));
                     __builder2.CloseComponent();
                     __builder2.CloseElement();
@@ -210,7 +208,7 @@ public class ColorProfileEditor : ComponentBase, IDisposable
                         __builder2.AddEventStopPropagationAttribute(90, "onclick", true);
                         __builder2.OpenComponent<MudColorPicker>(91);
                         __builder2.AddComponentParameter(92, "DisableToolbar", "true");
-                        __builder2.AddComponentParameter(93, "DisableAlpha", !currentEntry.HasAlpha);
+                        __builder2.AddComponentParameter(93, "DisableAlpha", !entry.HasAlpha);
                         __builder2.AddComponentParameter(94, "DisableColorField", "false");
                         __builder2.AddComponentParameter(95, "DisablePreview", "false");
                         __builder2.AddComponentParameter(96, "DisableSliders", "false");
@@ -218,10 +216,10 @@ public class ColorProfileEditor : ComponentBase, IDisposable
                         __builder2.AddComponentParameter(98, "DisableModeSwitch", "true");
                         __builder2.AddComponentParameter(99, "ColorPickerMode", MudBlazor.ColorPickerMode.RGB);
                         __builder2.AddComponentParameter(100, "PickerVariant", MudBlazor.PickerVariant.Static);
-                        __builder2.AddComponentParameter(101, "Value", currentEntry.MudColor);
+                        __builder2.AddComponentParameter(101, "Value", entry.MudColor);
                         __builder2.AddComponentParameter(102, "ValueChanged", EventCallback.Factory.Create<MudBlazor.Utilities.MudColor>(this, (MudBlazor.Utilities.MudColor newColor) =>
                         {
-                            OnColorChanged(currentEntry, newColor);
+                            OnColorChanged(entry, newColor);
                         }));
                         __builder2.CloseComponent();
                         __builder2.CloseElement();

@@ -96,12 +96,11 @@ public class ConfigEditor : ComponentBase, IDisposable
             editor.AddAttribute(38, "class", "brateto-config-body brateto-config-grid");
             foreach (var property in config.BratetoProperties)
             {
-                var current = property;
                 editor.OpenComponent<MudTextField<string>>(39);
-                editor.SetKey(current);
-                editor.AddComponentParameter(40, "Label", current.Name);
-                editor.AddComponentParameter(41, "Value", current.Value);
-                editor.AddComponentParameter(42, "ValueChanged", EventCallback.Factory.Create<string>(this, v => OnValueChanged(current, v)));
+                editor.SetKey(property);
+                editor.AddComponentParameter(40, "Label", property.Name);
+                editor.AddComponentParameter(41, "Value", property.Value);
+                editor.AddComponentParameter(42, "ValueChanged", EventCallback.Factory.Create<string>(this, v => OnValueChanged(property, v)));
                 editor.AddComponentParameter(43, "Variant", Variant.Outlined);
                 editor.AddComponentParameter(44, "Margin", Margin.Dense);
                 editor.CloseComponent();
@@ -115,7 +114,7 @@ public class ConfigEditor : ComponentBase, IDisposable
     {
         property.Value = value;
         if (ConnectionState.TryGetTransport(out var transport))
-            transport!.SendRaw($"{property.Name}={value}");
+            transport.SendRaw($"{property.Name}={value}");
         ProfileState.NotifyChanged();
     }
 
@@ -128,9 +127,9 @@ public class ConfigEditor : ComponentBase, IDisposable
         }
 
         if (EditorState.SelectionType == BratetoConfigEditorSelectionType.SoundFont)
-            transport!.SaveFontConfig();
+            transport.SaveFontConfig();
         else
-            transport!.SaveConfig();
+            transport.SaveConfig();
         Snackbar.Add($"{Kind} saved to BRATETO.", Severity.Success);
     }
 

@@ -75,8 +75,7 @@ public class BladeProfileListItem : ComponentBase
         }
 
         // The same 1-based rule as the display, so the profile the card shows is the one selected.
-        var visible = DisplayIndex;
-        transport.SendRaw($"selectprofile={visible}");
+        transport.SendRaw($"selectprofile={DisplayIndex}");
 
         // OnSelected is raised after SendRaw, so the parent sees the selection only once the
         // command has been issued.

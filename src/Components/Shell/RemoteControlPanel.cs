@@ -164,7 +164,7 @@ public class RemoteControlPanel : ComponentBase, IDisposable
     private void TryExecute(Action<IBratetoCommandTransport> command)
     {
         if (ConnectionState.TryGetTransport(out var transport))
-            command(transport!);
+            command(transport);
     }
 
     private async Task ReadVolumesAsync()
