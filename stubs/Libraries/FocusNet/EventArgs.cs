@@ -18,7 +18,7 @@ public class BatteryLevelReceivedEventArgs(double voltage) : EventArgs
     public double Voltage { get; } = voltage;
 
     /// <summary>Charge from the cell voltage, linear between 3.2 V (0 %) and 4.2 V (100 %).</summary>
-    public int Percentage() => (int)Math.Round(Math.Clamp((Voltage - 3.2) / 1.0, 0, 1) * 100);
+    public int Percentage() => (int)Math.Round(Math.Clamp(Voltage - 3.2, 0, 1) * 100);
 }
 
 public class ConfigReceivedEventArgs(General data) : EventArgs

@@ -72,7 +72,7 @@ public class RgbColor
         (int)Math.Round(Math.Clamp(value, 0, BoardMax) * 255.0 / BoardMax);
 
     public static int ConvertToBRATETOScale(int value) =>
-        (int)Math.Round(Math.Clamp(value, 0, 255) * (double)BoardMax / 255.0);
+        (int)Math.Round(Math.Clamp(value, 0, 255) * BoardMax / 255.0);
 }
 
 public class General
