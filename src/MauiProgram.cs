@@ -61,7 +61,7 @@ public static class MauiProgram
         services.AddMudServices();
         services.AddSingleton<AppUpdateService>();
         services.AddSingleton<WindowService>();
-        services.AddSingleton<Services.PanelLayoutState>();
+        services.AddSingleton<PanelLayoutState>();
         services.AddSingleton<SerialLogService>();
         services.AddSingleton<BratetoConnectionService>();
         // Expose the connection service as IBratetoConnectionState.

@@ -88,7 +88,7 @@ public class FirmwareUpdateDialog : ComponentBase, IDisposable
 
     // ──────────────────── Connection ─────────────────────────
     private bool IsConnected =>
-        ConnectionState.Status == Services.BratetoConnectionStatus.Connected;
+        ConnectionState.Status == BratetoConnectionStatus.Connected;
 
     private CancellationTokenSource? _cts;
 
